@@ -5,7 +5,6 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace PelveNix.Tests;
 
@@ -36,7 +35,7 @@ internal sealed class RunningUtility : IDisposable
     public RunningUtility(string? consoleUserFile = null, bool asNobody = false)
     {
         WriteHardwareId($"{{\"utilityId\":\"{Convert.ToBase64String(Encoding.UTF8.GetBytes(Key))}\"}}");
-        logStart = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
+        logStart = LengthOf(LogPath);
 
         var info = new ProcessStartInfo(asNobody ? "setpriv" : "dotnet") { WorkingDirectory = WorkDir };
         var programDir = AppContext.BaseDirectory;
@@ -92,12 +91,10 @@ internal sealed class RunningUtility : IDisposable
         SendLine($"{{\"method\":\"{method}\",\"ts\":{ts},\"mac\":\"{mac}\",\"parameters\":{parameters}}}");
     }
 
-    public string? ReadLine() => ReadLine(Timeout);
-
-    public string? ReadLine(TimeSpan timeout)
+    public string? ReadLine()
     {
         var line = reader!.ReadLineAsync();
-        if (!line.Wait(timeout))
+        if (!line.Wait(Timeout))
             throw new TimeoutException("The utility sent no line in time.");
         return line.Result;
     }
@@ -112,10 +109,15 @@ internal sealed class RunningUtility : IDisposable
     }
 
     /// <summary>What the utility logged since it was started.</summary>
-    public string NewLog()
+    public string NewLog() => ReadFrom(LogPath, logStart);
+
+    public static long LengthOf(string path) => File.Exists(path) ? new FileInfo(path).Length : 0;
+
+    /// <summary>What a file that the utility appends to holds past the given length.</summary>
+    public static string ReadFrom(string path, long start)
     {
-        using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        stream.Seek(logStart, SeekOrigin.Begin);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        stream.Seek(start, SeekOrigin.Begin);
         return new StreamReader(stream).ReadToEnd();
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.Versioning;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -76,7 +75,7 @@ public class UtilityTests
     {
         using var utility = new RunningUtility();
         utility.Connect();
-        var logStart = File.Exists(EventLogPath) ? new FileInfo(EventLogPath).Length : 0;
+        var logStart = RunningUtility.LengthOf(EventLogPath);
 
         utility.Send("ServiceTunnel.Connected", "{\"tunnelName\":\"office\"}");
         Assert.Equal("{\"method\":\"Event Log Written: Connected (office)\"}", utility.ReadLine());
@@ -87,9 +86,7 @@ public class UtilityTests
         utility.Send("next.command");
         Assert.Equal("{\"method\":\"Unknown command: next.command\"}", utility.ReadLine());
 
-        using var stream = new FileStream(EventLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        stream.Seek(logStart, SeekOrigin.Begin);
-        var entries = new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        var entries = RunningUtility.ReadFrom(EventLogPath, logStart).Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(2, entries.Length);
         Assert.Contains("\t9001\tCSEService\tService tunnel 'office' is connected.", entries[0]);
         Assert.Contains("\t9002\tCSEService\tService tunnel 'Unknown' is disconnected.", entries[1]);
