@@ -16,6 +16,9 @@ internal class IpcServer
     // The full pipe name is published through the pointer file.
     private const string PipeBaseName = @"pritavio-cse-utilities";
     private const string PointerPath = @"C:\ProgramData\PritaVioCSE\tmp\pritavio-cse-utilities.current";
+    // A request whose ts (Unix time in seconds) is further than this from the clock is refused,
+    // so a captured request cannot be replayed later.
+    private const long MaxRequestAgeSeconds = 60;
     private static readonly List<StreamWriter> clients = new();
     private static readonly object clientsLock = new();
 
@@ -148,9 +151,11 @@ internal class IpcServer
                 // throws here and ends the connection.
                 var secret = HardwareId.GetUtilityId();
                 var expected = Hmac.For(request!.ts, method, secret);
+                var age = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - request.ts;
                 // Both sides are compared as bytes in fixed time; a null mac is compared as empty
                 // and fails.
-                if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(expected), Encoding.UTF8.GetBytes(request.mac ?? "")))
+                if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(expected), Encoding.UTF8.GetBytes(request.mac ?? ""))
+                    && age >= -MaxRequestAgeSeconds && age <= MaxRequestAgeSeconds)
                 {
                     var resultData  = HandleCommand(method, request.parameters);
                     var payloadJson = JsonSerializer.Serialize(new Notify { method = resultData });

@@ -82,10 +82,11 @@ internal sealed class RunningUtility : IDisposable
 
     public void SendLine(string line) => writer!.WriteLine(line);
 
-    /// <summary>Sends a request signed as the admin side signs it, with the given key.</summary>
-    public void Send(string method, string parameters = "null", string key = Key)
+    /// <summary>Sends a request signed as the admin side signs it, with the given key, made the
+    /// given number of seconds ago.</summary>
+    public void Send(string method, string parameters = "null", string key = Key, long age = 0)
     {
-        var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - age;
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key));
         var mac = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(ts + "\n" + method)));
         SendLine($"{{\"method\":\"{method}\",\"ts\":{ts},\"mac\":\"{mac}\",\"parameters\":{parameters}}}");

@@ -46,6 +46,7 @@ public class UtilityTests
         utility.Send("detectuser.start", key: "wrong-key");
         utility.SendLine("not json");
         utility.Send("");
+        utility.Send("stale.command", age: 3600);
         utility.Send("second.command");
         Assert.Equal("{\"method\":\"Unknown command: second.command\"}", utility.ReadLine());
     }
