@@ -160,8 +160,10 @@ internal class IpcServer
                     var resultData  = HandleCommand(method, request.parameters);
                     var payloadJson = JsonSerializer.Serialize(new Notify { method = resultData });
 
-                    // The reply reuses the method field to carry the result text.
-                    writer.WriteLine(payloadJson);
+                    // The reply reuses the method field to carry the result text. It is written under
+                    // clientsLock, as SendResponse writes notices from the timer thread.
+                    lock (clientsLock)
+                        writer.WriteLine(payloadJson);
                     NativeLog.Info($"Sent: {resultData}");
                 }
                 else
