@@ -17,7 +17,7 @@ internal static class NativeLog
     private static readonly string adminConfigPath = Path.Combine(globalConfigDir, "admin-config.json");
 
     // Read the configuration once at startup from the ProgramData admin config
-    private static readonly bool debugEnabled = GetLogLevel();
+    private static readonly bool debugEnabled = IsDebugLoggingEnabled();
 
     public static void Info(string message) => Write("INFO:", message);
     public static void Debug(string message) { if (debugEnabled) Write("DEBUG:", message); }
@@ -48,7 +48,7 @@ internal static class NativeLog
         catch { }
     }
 
-    private static bool GetLogLevel()
+    private static bool IsDebugLoggingEnabled()
     {
         try
         {
