@@ -38,8 +38,7 @@ internal class DetectUser
             if (sessionId == 0xFFFFFFFF)
                 return SystemUserName; 
 
-            nint buffer = IntPtr.Zero;
-            if (WTSQuerySessionInformationW(IntPtr.Zero, (int)sessionId, (int)WTS_INFO_CLASS.WTSUserName, out buffer, out int _))
+            if (WTSQuerySessionInformationW(IntPtr.Zero, (int)sessionId, (int)WTS_INFO_CLASS.WTSUserName, out nint buffer, out int _))
             {
                 var user = Marshal.PtrToStringUni(buffer) ?? "";
                 // The buffer is freed only after the string has been copied out.
