@@ -24,8 +24,7 @@ internal class IpcServer
 
     public static void Start()
     {
-        var pid = Environment.ProcessId;
-        var pipeName = $"{PipeBaseName}-{pid}";
+        var pipeName = $"{PipeBaseName}-{Environment.ProcessId}";
 
         // Published before the first wait so the admin side can find this instance's pipe name.
         PublishPointerFile(PointerPath, $@"\\.\pipe\{pipeName}");
